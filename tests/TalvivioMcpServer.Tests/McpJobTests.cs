@@ -114,9 +114,11 @@ public class McpJobTests
         var server = new McpServer("host", "1.0.0");
         children.Publish(server);
         var wire = new Wire(server);
+        // The change is whole before the watcher starts, so its one notice cannot come before the answer
+        // to the call, nor between the child's edits.
+        Kids.Call(server, "kid__change", "{\"mode\":\"drop,edit,add\"}");
         children.Watch(server);
 
-        wire.Ask(1, "tools/call", "{\"name\":\"kid__change\",\"arguments\":{\"mode\":\"drop,edit,add\"}}");
         JsonObject notice = wire.Next();
         Assert.Equal("notifications/tools/list_changed", (string)notice["method"]);
         Thread.Sleep(500);

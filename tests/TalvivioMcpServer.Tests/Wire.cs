@@ -31,19 +31,14 @@ public sealed class Wire : TextWriter
         return _fromServer.TryTake(out JsonObject message, ms) ? message : null;
     }
 
-    // Sends a request and gives back the answer with that id; notifications met on the way are counted.
+    // Sends a request and gives back the answer with that id; notifications met on the way are passed over.
     public JsonObject Ask(int id, string method, string paramsJson = "{}")
     {
         Send("{\"jsonrpc\":\"2.0\",\"id\":" + id + ",\"method\":\"" + method + "\",\"params\":" + paramsJson + "}");
         for (JsonObject message = Next(); message != null; message = Next())
-        {
-            if (message["id"] == null) Notices++;
-            else if ((int)message["id"] == id) return message;
-        }
+            if (message["id"] != null && (int)message["id"] == id) return message;
         return null;
     }
-
-    public int Notices { get; set; }
 
     sealed class Lines(BlockingCollection<string> lines) : TextReader
     {
