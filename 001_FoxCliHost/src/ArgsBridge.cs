@@ -761,10 +761,12 @@ namespace FoxCli.Host
       internal static string SugerenciaFecha(string cVal)
       {
          string[] aYMD = cVal.Split('-');
-         // Example: "2024-31-12" suggests "2024-12-31". Days and months are padded, so "2024-5-3"
-         // suggests "2024-03-05".
+         // Example: "2024-31-12" suggests "2024-12-31". Days and months are padded, and a date
+         // that only lacks its zeros keeps its order, so "2024-3-5" suggests "2024-03-05".
          if (aYMD.Length == 3 && aYMD[0].Length == 4 && aYMD[2].Length <= 2)
          {
+            string cP = aYMD[0] + "-" + aYMD[1].PadLeft(2, '0') + "-" + aYMD[2].PadLeft(2, '0');
+            if (EsFecha(cP)) return Msg.T("try_date", cP);
             string cJ = aYMD[0] + "-" + aYMD[2].PadLeft(2, '0') + "-" + aYMD[1].PadLeft(2, '0');
             return EsFecha(cJ) ? Msg.T("try_date", cJ) : "";
          }

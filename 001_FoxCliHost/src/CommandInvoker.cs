@@ -297,13 +297,13 @@ namespace FoxCli.Host
 			int nCode = oCon.GetExitCode();
 			if ( oResult != null )
 			{
-				// Convert gestiona Boolean, Char, enteros y Double; otro tipo
-				// se queda con el ExitCode
+				// Un lógico sale como .T. -> 0, .F. -> 1, igual que en una orden con firma;
+				// Convert gestiona Char, enteros y Double; otro tipo se queda con el ExitCode
 				try
 				{
 					// Strings parse too, so "3" gives 3. Non-numeric text or a Double beyond the
 					// Int32 range throws and is ignored.
-					nCode = Convert.ToInt32(oResult);
+					nCode = (oResult is bool) ? ((bool)oResult ? EXIT_OK : EXIT_COMMAND) : Convert.ToInt32(oResult);
 				}
 				catch
 				{

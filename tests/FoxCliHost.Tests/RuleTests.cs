@@ -54,6 +54,7 @@ public class RuleTests
         Assert.Equal(new[] { "'--count' needs a value" }, Errors(Parse("go", "f", "--count")));
         Assert.Equal(new[] { "--when: '03/04/2024' is not a YYYY-MM-DD date" }, Errors(Parse("go", "f", "--when", "03/04/2024")));
         Assert.Equal(new[] { "--when: '13/04/2024' is not a YYYY-MM-DD date; try 2024-04-13" }, Errors(Parse("go", "f", "--when", "13/04/2024")));
+        Assert.Equal(new[] { "--when: '2024-3-5' is not a YYYY-MM-DD date; try 2024-03-05" }, Errors(Parse("go", "f", "--when", "2024-3-5")));
         Assert.Equal(new[] { "'go' is missing arguments" }, Errors(Parse("go")));
         Assert.Equal(new[] { "'--' goes after the command, not before it" }, Errors(Parse("--", "go")));
         Assert.Equal(new[] { "unknown option '--zzzzz'" }, Errors(Parse("go", "f", "--zzzzz")));
@@ -120,6 +121,11 @@ public class RuleTests
         public bool Go(object cFile, object nCount, object cMode, object lVerbose) { return (string)cMode == "Fast"; }
     }
 
+    public class LogicalRun
+    {
+        public object Run(ConsoleBridge oC, ArgsBridge oA) { return true; }
+    }
+
     public class Throwing
     {
         public object Go(object cFile, object nCount, object cMode, object lVerbose) { throw new InvalidOperationException("disk full"); }
@@ -146,6 +152,7 @@ public class RuleTests
         Despacho oRun = Dispatch(oComponent, "loose", "x");
         Assert.True(oRun.Ok);
         Assert.Equal(6, oRun.Code);
+        Assert.Equal(0, Dispatch(new LogicalRun(), "loose", "x").Code);
     }
 
     [Fact]
