@@ -108,13 +108,18 @@ namespace FoxCli.Host
 				cProgId = Compartido.ProgIdDe(cCli);
 			}
 
-			if ( !string.IsNullOrEmpty(cClsid) )
+			Guid gClsid;
+			if ( !string.IsNullOrEmpty(cClsid) && Guid.TryParse(cClsid, out gClsid) )
 			{
-				// A malformed value in FOXCLI_CLSID or the manifest makes new Guid throw here;
-				// Activar has no handler for that exception.
-				oType = Type.GetTypeFromCLSID(new Guid(cClsid));
+				oType = Type.GetTypeFromCLSID(gClsid);
+				// GetTypeFromCLSID gives a type for any CLSID, so one with no key under
+				// HKCR\CLSID is dropped here.
+				if ( oType != null && Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"CLSID\" + gClsid.ToString("B"), false) == null )
+				{
+					oType = null;
+				}
 			}
-			// A CLSID that is not registered falls back to the PROGID instead of failing.
+			// A CLSID that is malformed or not registered falls back to the PROGID instead of failing.
 			if ( oType == null )
 			{
 				oType = Type.GetTypeFromProgID(cProgId);

@@ -172,7 +172,8 @@ namespace FoxCli.Host
                }
                continue;
             }
-            // KeyChar can be '\0' for keys such as arrows, and that character is still appended.
+            // KeyChar is '\0' for keys such as arrows, which type nothing.
+            if (k.KeyChar == '\0') continue;
             b.Append(k.KeyChar);
             Console.Out.Write("*");
          }

@@ -289,6 +289,11 @@ namespace FoxCli.Host
                      System.Globalization.CultureInfo.InvariantCulture, out nNum ) )
                 return nNum.ToString( "R", System.Globalization.CultureInfo.InvariantCulture );
 
+            bool lVal;
+            // A flag default of true or false, in any case, is written as a JSON boolean.
+            if ( oArg.TypeName == "flag" && bool.TryParse( oArg.DefaultValue, out lVal ) )
+                return lVal ? "true" : "false";
+
             // Any other type, or a default that fails to parse, stays a JSON string.
             return Q( oArg.DefaultValue );
         }
