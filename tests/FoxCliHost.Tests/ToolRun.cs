@@ -26,7 +26,7 @@ public sealed class ToolRun
         string cRoot = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(cRoot, "main.slnx")))
             cRoot = Path.GetDirectoryName(cRoot);
-        Example = Path.Combine(cRoot, "001_FoxCliHost", "example", "deploy.prg");
+        Example = Path.Combine(cRoot, "FoxCliHost", "example", "deploy.prg");
         Result oSchema = Run(FoxCli, "--@schema", Example, Path.Combine(Dir, "deploy.commands.txt"), "1.4.0");
         if (oSchema.Code != 0)
             throw new InvalidOperationException(oSchema.Err);
