@@ -4,8 +4,8 @@ using System.Text;
 
 namespace FoxCli.Host
 {
-    // Documentation generation from a CommandSchema (spec section 6.7, exact
-    // layout). "describe" is the wire, Markdown is a view; this class
+    // Documentation generation from a CommandSchema. "describe" is the
+    // wire, Markdown is a view; this class
     // renders the view. Because it reads the same descriptors dispatch does,
     // the documentation can never drift from the CLI itself.
     //
@@ -31,7 +31,7 @@ namespace FoxCli.Host
             // title is followed directly by the usage section.
             if (oSchema.Doc.Count > 0) {
                 // The summary comes first; the doc lines after its first
-                // non-empty line are the lead paragraphs [spec 6.7].
+                // non-empty line are the lead paragraphs.
                 oSb.AppendLine(oSchema.Summary());
                 oSb.AppendLine();
                 Paragraphs(oSb, AfterSummary(oSchema.Doc));

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using FoxCli.Host;
 
 namespace FoxCli.Host
 {
@@ -225,15 +224,15 @@ namespace FoxCli.Host
 
                 // Help, version and usage errors are resolved above; what reaches the
                 // component is a command it really handles.
-                System.Type oEval;
+                System.Type oType;
                 // Activation hands back a Despacho only when it fails, for example when no
                 // component is found; oEngine is set through out so the finally can release it.
                 Despacho oActivar = CommandInvoker.Activar(
-                    System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, cExe, out oEval, out oEngine);
+                    System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, cExe, out oType, out oEngine);
                 if (oActivar != null)
                     return Pinta(cExe, cFormat, oActivar);
 
-                Despacho oDesp = CommandInvoker.Ejecutar(oEval, oEngine, oSchema, oConsole, oArgs);
+                Despacho oDesp = CommandInvoker.Ejecutar(oType, oEngine, oSchema, oConsole, oArgs);
                 if (oDesp.Ok == false)
                     return Pinta(cExe, cFormat, oDesp);
 

@@ -8,8 +8,8 @@ namespace FoxCli.Host
     // =========================================================================
     //  Modelos del contrato
     // -------------------------------------------------------------------------
-    //  El contrato lo genera FoxCLI a partir de DECLPROC.COMMANDS con
-    //  `foxcli --commands`. El host lo consume para saber que verbos existen,
+    //  El contrato lo genera FoxCLI a partir de la ayuda del fuente con
+    //  `foxcli --@schema`. El host lo consume para saber que verbos existen,
     //  que argumentos exigen y como validarlos -- sin esto seria un despachador
     //  mudo capaz de repartir flags y nada mas.
     //
@@ -121,7 +121,7 @@ namespace FoxCli.Host
         /// </summary>
         public bool  IsEmpty        { get => Commands.Count == 0; }
         // Idioma en el que viene ESTE contrato (el que fija su cabecera LNG).
-        // Vacio si el catalogo no declara idiomas, o si el .ncs es de un
+        // Vacio si el catalogo no declara idiomas, o si el .commands.txt es de un
         // binario anterior a G3.18.1: viejo no es roto, es vacio.
         public string Lang { get; set; } = "";
         public string Seal { get; set; } = "";
@@ -261,9 +261,9 @@ namespace FoxCli.Host
                            oCurrent.IsSigned = true;
                            // Empty items in the comma list are skipped, so "a,,b" gives two
                            // entries; IsSigned is still set even if none remain.
-                           foreach ( var cAnillo in Field( aParts, 1 ).Split( ',' ) )
-                              if ( cAnillo.Trim().Length > 0 )
-                                    oCurrent.Signature.Add( cAnillo.Trim() );
+                           foreach ( var cName in Field( aParts, 1 ).Split( ',' ) )
+                              if ( cName.Trim().Length > 0 )
+                                    oCurrent.Signature.Add( cName.Trim() );
                         }
                         break;
                     case "ann":
@@ -555,13 +555,13 @@ namespace FoxCli.Host
                                         bool lHuman = false )
         {
             string cLine = cExeName + " " + oCmd.Verb;
-            bool lHayAndales = false;
+            bool lHayOpcionales = false;
             foreach ( var oArg in oCmd.Options )
                 if ( oArg.Required )
                     cLine += " --" + oArg.Name + " <"
                              + ( lHuman ? TypeWord( oArg ) : oArg.TypeName ) + ">";
                 else
-                    lHayAndales = true;
+                    lHayOpcionales = true;
             foreach ( var oArg in oCmd.Positionals )
                 if ( oArg.Required )
                     cLine += " <" + oArg.Name + ">";
@@ -569,7 +569,7 @@ namespace FoxCli.Host
                     cLine += " [" + oArg.Name + "]";
             // Optional options are not listed one by one but summed up in a single [opciones] at
             // the end, after positionals.
-            if ( lHayAndales )
+            if ( lHayOpcionales )
                 cLine += " [opciones]";
             return cLine;
         }
