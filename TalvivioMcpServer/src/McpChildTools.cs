@@ -53,14 +53,9 @@ internal class McpChildTools
         if (servidor.FindTool(nombre) != null)
         { hijo.NotPublished.Add(new McpChildRejection(suNombre, "name_taken", "there was already a tool called '" + nombre + "': the earlier one stays")); return false; }
 
-        // Copied into locals so the handler closes over this child object, which Replace refills
-        // in place after a relaunch.
-        McpChild suyo = hijo;
-        McpChildTools yo = this;
-        McpServer elServidor = servidor;
         McpTool publicada = new McpTool(nombre, McpChildBridge.Text(remota, "description"),
             McpChildBridge.Schema(remota), McpChildBridge.Annotations(remota),
-            (args, ct) => yo.ForwardAsync(suyo, suNombre, args, ct, elServidor));
+            (args, ct) => ForwardAsync(hijo, suNombre, args, ct, servidor));
 
         // The host may decide, per tool, not to show it at all.
         if (_opciones.PublishHook != null)
